@@ -70,7 +70,7 @@ public class Runner
             case "crouch": PlayerController.instance.Crouching = PlayerAvatar.instance.isCrouching = On(1); break;
             case "jump": PlayerCollisionGrounded.instance.Grounded = false; airFrames = 25; break;
             case "move":
-                P(1).transform.position = new Vector3(F(2), w.Length > 4 ? F(4) : NavMesh.SamplePosition(new Vector3(F(2), 0, F(3)), out var hit, 100f, NavMesh.AllAreas) ? hit.position.y : 0f, F(3));
+                P(1).transform.position = new Vector3(F(2), w.Length > 4 ? F(4) : NavMesh.FloorUnder(new Vector3(F(2), 100f, F(3))), F(3));
                 break;
             case "grab":
                 var what = w.Length > 2 ? Item(w[2]) : Librarian().GetComponentInChildren<EnemyRigidbody>().physGrabObject;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Events;
 using UnityEngine.Localization;
 
@@ -124,7 +125,7 @@ public class EnemyStateStunned : MonoBehaviour
     void Update() { if (stunTimer > 0f) stunTimer -= Time.deltaTime; }
 }
 
-/// <summary>Walks the controller straight toward its destination.</summary>
+/// <summary>Walks the controller straight toward its destination, on the floor.</summary>
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float DefaultSpeed = 1f;
@@ -146,10 +147,13 @@ public class EnemyNavMeshAgent : MonoBehaviour
         if (stopTimer > 0f) { stopTimer -= dt; return; }
         if (!hasDestination) return;
         var from = transform.position;
-        var to = Vector3.MoveTowards(from, destination, (overrideTimer > 0f ? overrideSpeed : DefaultSpeed) * dt);
+        var flat = new Vector3(destination.x, from.y, destination.z);
+        var to = Vector3.MoveTowards(from, flat, (overrideTimer > 0f ? overrideSpeed : DefaultSpeed) * dt);
+        if (to == flat) hasDestination = false;
+        // it walks on the floor under it
+        if (NavMesh.SamplePosition(to, out var hit, 1f, NavMesh.AllAreas)) to.y = hit.position.y;
         AgentVelocity = (to - from) / dt;
         transform.position = to;
-        if (to == destination) hasDestination = false;
     }
 }
 

@@ -69,7 +69,13 @@ public static class Game
     /// <summary>A new level: path points every 5 m on the floors (the one at 0 0 a truck point), the players, the monster draw.</summary>
     public static void NewLevel(IEnumerable<(string name, float x, float z)> remotePlayers)
     {
-        if (LevelRoot) UnityEngine.Object.DestroyImmediate(LevelRoot);
+        if (LevelRoot)
+        {
+            // the old level is unloaded for a frame before the new one is generated
+            UnityEngine.Object.DestroyImmediate(LevelRoot);
+            LevelGenerator.Instance = null;
+            World.Frame();
+        }
         Players.Clear();
         if (NavMesh.Floors.Count == 0) NavMesh.Floors.Add(new NavMesh.Floor { x1 = -30, z1 = -30, x2 = 30, z2 = 30 });
         LevelRoot = new GameObject("Level");

@@ -129,7 +129,7 @@ namespace UnityEngine.AI
         public static readonly List<Floor> Floors = new();
 
         // the highest floor under p, 0 where none
-        internal static float FloorUnder(Vector3 p) =>
+        public static float FloorUnder(Vector3 p) =>
             Floors.Where(f => p.x >= f.x1 && p.x <= f.x2 && p.z >= f.z1 && p.z <= f.z2 && f.y <= p.y).Select(f => f.y).DefaultIfEmpty(0f).Max();
 
         static Vector3 Nearest(Floor f, Vector3 p) => new(Mathf.Clamp(p.x, f.x1, f.x2), f.y, Mathf.Clamp(p.z, f.z1, f.z2));
