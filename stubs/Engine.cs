@@ -336,6 +336,7 @@ namespace UnityEngine
     {
         internal static T Copy<T>(T original, Transform parent, bool placed, Vector3 pos, Quaternion rot) where T : Object
         {
+            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var root = original is Component oc ? oc.gameObject : original as GameObject;
             var map = new Dictionary<object, object>();
             var clone = CopyTree(root, map);

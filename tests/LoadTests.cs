@@ -41,6 +41,7 @@ public class LoadTests
     public void AMissingVanillaPrefabIsLoggedAndTheGameGoesOnWithoutHer()
     {
         var s = new Script();
+        Plugin.Setup = null;                                                   // as in a new process
         Object.DestroyImmediate(Resources.Load<GameObject>("Enemies/Enemy - Valuable Thrower"));
         s.Do("config Spawn BonusChance 100", "start", "level", "wait 6");
 
