@@ -23,17 +23,14 @@ public sealed class Script
 
     public Script(params string[] lines)
     {
-        var old = Console.Out;
-        Console.SetOut(log);
-        try { Runner = new Runner(); } finally { Console.SetOut(old); }
+        Console.SetOut(log);                                                   // what the world prints from now on
+        Runner = new Runner();
         Do(lines);
     }
 
     public Script Do(params string[] lines)
     {
-        var old = Console.Out;
-        Console.SetOut(log);
-        try { foreach (var l in lines) Runner.Do(l); } finally { Console.SetOut(old); }
+        foreach (var l in lines) Runner.Do(l);
         return this;
     }
 
