@@ -56,7 +56,7 @@ namespace BepInEx.Bootstrap
         public static readonly Dictionary<string, BaseUnityPlugin> Plugins = new();
         static readonly ManualLogSource log = new("BepInEx");
 
-        /// <summary>Adds each [BepInPlugin] class of the assemblies to the manager object, dependencies first.</summary>
+        // Adds each [BepInPlugin] class of the assemblies to the manager object, dependencies first.
         public static void Start(params Assembly[] assemblies)
         {
             Plugins.Clear();
@@ -141,7 +141,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue => Value;
     }
 
-    /// <summary>The plug-in's settings file: read when made, saved at every Bind.</summary>
+    // The plug-in's settings file: read when made, saved at every Bind.
     public class ConfigFile
     {
         public string ConfigFilePath;

@@ -221,7 +221,7 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
-    /// <summary>The engine's loop: 50 fixed frames a simulated second.</summary>
+    // The engine's loop: 50 fixed frames a simulated second.
     public static class World
     {
         internal static readonly List<Object> objects = new();
@@ -230,7 +230,7 @@ namespace UnityEngine
         internal static readonly List<(Object o, float at)> destroyQueue = new();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
 
-        /// <summary>A fresh world: every object of the last one is gone (time goes on).</summary>
+        // A fresh world: every object of the last one is gone (time goes on).
         public static void Reset()
         {
             foreach (var g in objects.OfType<GameObject>()) foreach (var c in g.components) c.destroyed = true;
@@ -291,7 +291,7 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); }
         }
 
-        /// <summary>Brings the behaviours under t in line with their active and enabled state.</summary>
+        // Brings the behaviours under t in line with their active and enabled state.
         internal static void Refresh(Transform t) => Refresh(t.Tree().SelectMany(x => x.gameObject.components.OfType<MonoBehaviour>()).ToList());
         internal static void Refresh(IEnumerable<MonoBehaviour> list)
         {
@@ -331,7 +331,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Instantiate's deep copy of a GameObject tree.</summary>
+    // Instantiate's deep copy of a GameObject tree.
     static class Copier
     {
         internal static T Copy<T>(T original, Transform parent, bool placed, Vector3 pos, Quaternion rot) where T : Object

@@ -105,7 +105,7 @@ public class EnemyHealth : MonoBehaviour
     void Awake() => healthCurrent = health;
     internal void Revive() { healthCurrent = health; dead = false; }
 
-    /// <summary>A player hits the enemy with an object.</summary>
+    // A player hits the enemy with an object.
     public void HurtByObject(int damage, PlayerAvatar by)
     {
         if (dead) return;
@@ -125,7 +125,7 @@ public class EnemyStateStunned : MonoBehaviour
     void Update() { if (stunTimer > 0f) stunTimer -= Time.deltaTime; }
 }
 
-/// <summary>Walks the controller straight toward its destination, on the floor.</summary>
+// Walks the controller straight toward its destination, on the floor.
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float DefaultSpeed = 1f;
@@ -157,7 +157,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
     }
 }
 
-/// <summary>The enemy's body: it follows the controller's position (half a metre up) and rotation.</summary>
+// The enemy's body: it follows the controller's position (half a metre up) and rotation.
 public class EnemyRigidbody : MonoBehaviour
 {
     public const float Height = 0.5f;
@@ -217,7 +217,7 @@ public class EnemyDirector : MonoBehaviour
     internal List<EnemySetup> ListOf(EnemyParent.Difficulty d) =>
         d == EnemyParent.Difficulty.Difficulty1 ? enemiesDifficulty1 : d == EnemyParent.Difficulty.Difficulty2 ? enemiesDifficulty2 : enemiesDifficulty3;
 
-    /// <summary>The level's monster draw: one of each difficulty, weighted by the rarity chance.</summary>
+    // The level's monster draw: one of each difficulty, weighted by the rarity chance.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AmountSetup()
     {

@@ -27,7 +27,7 @@ public class CameraShake : MonoBehaviour
         Console.WriteLine($"[Camera] shake {strength} at {position}");
 }
 
-/// <summary>The game: its managers, the level and the players.</summary>
+// The game: its managers, the level and the players.
 public static class Game
 {
     public static bool Multiplayer;
@@ -45,7 +45,7 @@ public static class Game
         UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = null;
     }
 
-    /// <summary>The game starts: its managers are made, then BepInEx loads the plug-ins of the assemblies.</summary>
+    // The game starts: its managers are made, then BepInEx loads the plug-ins of the assemblies.
     public static void Start(string gameFolder, params Assembly[] plugins)
     {
         BepInEx.Paths.GameRootPath = gameFolder;
@@ -66,7 +66,7 @@ public static class Game
         BepInEx.Bootstrap.Chainloader.Start(plugins);
     }
 
-    /// <summary>A new level: path points every 5 m on the floors (the one at 0 0 a truck point), the players, the monster draw.</summary>
+    // A new level: path points every 5 m on the floors (the one at 0 0 a truck point), the players, the monster draw.
     public static void NewLevel(IEnumerable<(string name, float x, float z)> remotePlayers)
     {
         if (LevelRoot)
@@ -130,7 +130,7 @@ public static class Game
         Players.Add(a);
     }
 
-    /// <summary>Instantiates the setup's spawn objects there and spawns them.</summary>
+    // Instantiates the setup's spawn objects there and spawns them.
     public static List<EnemyParent> SpawnSetup(EnemySetup setup, Vector3 position, Quaternion rotation, bool spawnDespawned)
     {
         var spawned = new List<EnemyParent>();
@@ -148,7 +148,7 @@ public static class Game
         return spawned;
     }
 
-    /// <summary>A valuable of that box size and mass, 1 m above the floor there.</summary>
+    // A valuable of that box size and mass, 1 m above the floor there.
     public static PhysGrabObject DropItem(string name, float x, float z, Vector3 size, float mass)
     {
         var go = new GameObject(name) { layer = LayerMask.NameToLayer("PhysGrabObject") };
@@ -185,7 +185,7 @@ public static class Game
 
     static Sound Borrowed(string clip) => new() { Sounds = new[] { AudioClip.Create(clip, 100, 1, 44100, false) } };
 
-    /// <summary>The vanilla prefabs that Resources serves, under an inactive root.</summary>
+    // The vanilla prefabs that Resources serves, under an inactive root.
     internal static void BuildPrefabs()
     {
         var thrower = Prefab("Enemies/Enemy - Valuable Thrower", typeof(EnemyParent), typeof(PhotonView));
@@ -240,7 +240,7 @@ public static class SemiFunc
         Game.Players.Where(p => Valid(p) && Vector3.Distance(p.transform.position, position) <= range)
             .OrderBy(p => Vector3.Distance(p.transform.position, position)).FirstOrDefault();
 
-    /// <summary>The level's path points whose nearest player is between min and max metres away.</summary>
+    // The level's path points whose nearest player is between min and max metres away.
     public static List<LevelPoint> LevelPointsGetPlayerDistance(Vector3 position, float minDistance, float maxDistance, bool startRoomOnly = false)
     {
         if (!LevelGenerator.Instance) return new List<LevelPoint>();
@@ -251,7 +251,7 @@ public static class SemiFunc
         }).ToList();
     }
 
-    /// <summary>Places the enemy at a path point away from the players.</summary>
+    // Places the enemy at a path point away from the players.
     public static bool EnemySpawn(Enemy enemy)
     {
         var pts = LevelPointsGetPlayerDistance(enemy.transform.position, 10f, 999f).Where(p => !p.Truck).ToList();

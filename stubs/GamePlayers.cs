@@ -52,7 +52,7 @@ public class PlayerHealth : MonoBehaviour
 public class PlayerController : MonoBehaviour { public static PlayerController instance; public bool sprinting, moving, Crouching; }
 public class PlayerCollisionGrounded : MonoBehaviour { public static PlayerCollisionGrounded instance; public bool Grounded = true; }
 
-/// <summary>A player's grab beam: what it holds, and the re-grab block after a forced release.</summary>
+// A player's grab beam: what it holds, and the re-grab block after a forced release.
 public class PhysGrabber : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
@@ -122,7 +122,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public bool inCart, isCart;
     void Awake() => physGrabObject = GetComponent<PhysGrabObject>();
 
-    /// <summary>The noise of an impact, for the enemies around.</summary>
+    // The noise of an impact, for the enemies around.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnemyInvestigate(float radius, Vector3 position) => Console.WriteLine($"[Game] {name} makes a noise at {position}");
 }

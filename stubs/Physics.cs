@@ -92,7 +92,7 @@ namespace UnityEngine
             return lo <= hi;
         }
 
-        /// <summary>The physics step: bodies move by their velocity, fall, and stop on the floor under them.</summary>
+        // The physics step: bodies move by their velocity, fall, and stop on the floor under them.
         internal static void Step()
         {
             float dt = Time.fixedDeltaTime;
@@ -121,7 +121,7 @@ namespace UnityEngine.AI
 {
     public struct NavMeshHit { public Vector3 position, normal; public float distance; }
 
-    /// <summary>The walkable floors: rectangles at a height.</summary>
+    // The walkable floors: rectangles at a height.
     public static class NavMesh
     {
         public const int AllAreas = -1;

@@ -26,7 +26,7 @@ namespace REPOLib.Modules
 
     public static class Enemies
     {
-        /// <summary>Adds a PrefabRef per spawn object to the setup, and the setup to the director's list of its difficulty.</summary>
+        // Adds a PrefabRef per spawn object to the setup, and the setup to the director's list of its difficulty.
         public static void RegisterEnemy(EnemyContent content)
         {
             var setup = content.Setup;
