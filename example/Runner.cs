@@ -100,8 +100,10 @@ public class Runner
         }
     }
 
-    static GameObject Librarian() =>
-        UnityEngine.Object.FindObjectsOfType<EnemyParent>().FirstOrDefault(p => p.GetComponentInChildren<BiblioAI>(true) != null)?.gameObject;
+    static IEnumerable<EnemyParent> Librarians() =>
+        UnityEngine.Object.FindObjectsOfType<EnemyParent>().Where(p => p.GetComponentInChildren<BiblioAI>(true) != null);
+
+    static GameObject Librarian() => Librarians().FirstOrDefault()?.gameObject;
 
     static PhysGrabObject Item(string name) => UnityEngine.Object.FindObjectsOfType<PhysGrabObject>().First(o => o.name == name);
 
@@ -121,8 +123,7 @@ public class Runner
 
     void Status()
     {
-        var go = Librarian();
-        foreach (var parent in UnityEngine.Object.FindObjectsOfType<EnemyParent>().Where(p => p.GetComponentInChildren<BiblioAI>(true) != null))
+        foreach (var parent in Librarians())
         {
             var ai = parent.GetComponentInChildren<BiblioAI>(true);
             var h = ai.GetComponent<EnemyHealth>();

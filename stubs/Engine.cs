@@ -90,7 +90,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag;
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -107,8 +106,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Tree() => new[] { this }.Concat(children.ToList().SelectMany(c => c.Tree()));
 
@@ -156,7 +153,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) { var q = parentT ? parentT.InverseTransformPoint(p) : p; return Unscale(Quaternion.Inverse(localRotation) * (q - localPosition), localScale); }
         public Vector3 TransformVector(Vector3 v) { var l = localRotation * Vector3.Scale(localScale, v); return parentT ? parentT.TransformVector(l) : l; }
         public Vector3 InverseTransformVector(Vector3 v) { var q = parentT ? parentT.InverseTransformVector(v) : v; return Unscale(Quaternion.Inverse(localRotation) * q, localScale); }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 
@@ -192,7 +188,6 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float deltaTime => 0.02f;
         public static float fixedDeltaTime => 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     public enum KeyCode { None, Space, Return, Escape, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
@@ -215,12 +210,6 @@ namespace UnityEngine
         }
     }
 
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogException(Exception e) => Console.WriteLine(e);
-    }
-
     // The engine's loop: 50 fixed frames a simulated second.
     public static class World
     {
@@ -235,7 +224,6 @@ namespace UnityEngine
         {
             foreach (var g in objects.OfType<GameObject>()) foreach (var c in g.components) c.destroyed = true;
             foreach (var o in objects) o.destroyed = true;
-            foreach (var b in behaviours) b.destroyed = true;
             objects.Clear(); behaviours.Clear(); coroutines.Clear(); destroyQueue.Clear();
             Input.held.Clear(); Input.down.Clear();
             Resources.prefabs.Clear();
@@ -248,7 +236,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            Time.time += 0.02f; Time.frameCount++;
+            Time.time += 0.02f;
             Call("FixedUpdate");
             Physics.Step();
             foreach (var b in Live()) if (!b.started && b.on) { b.started = true; Invoke(b, "Start"); }

@@ -28,7 +28,6 @@ namespace Photon.Pun
         public static bool OfflineMode = true;
         public static Player LocalPlayer = new() { NickName = "Host", ActorNumber = 1, IsMasterClient = true };
         public static bool IsMasterClient => true;
-        public static bool InRoom => !OfflineMode;
     }
 
     public class PhotonView : MonoBehaviour
@@ -38,7 +37,6 @@ namespace Photon.Pun
         readonly int id = nextId++;
         public Player Owner;
         public int ViewID => id;
-        public bool IsMine => Owner == null || Owner == PhotonNetwork.LocalPlayer;
         public PhotonView() { views[id] = this; }
 
         public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out var v) && v ? v : null;

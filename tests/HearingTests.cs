@@ -40,10 +40,8 @@ public class HearingTests
         else Assert.Contains("[Bibliothecaire] Host too loud (" + heard + ")", s.Log);
     }
 
-    [Fact]
-    public void LoudAgainInTheWindowIsChargedAndGagged()
+    static void AssertChargedAndGagged(Script s)
     {
-        var s = ChargeAndGag();
         Assert.Contains("[Bibliothecaire] Alert -> Charge (Host)", s.Log);
         Assert.Contains("[Sound] ChutAngry chut_angry.wav", s.Log);
         Assert.Contains("[Camera] shake", s.Log);
@@ -56,6 +54,13 @@ public class HearingTests
         Assert.Contains("[Bibliothecaire] Gagged Host", s.Log);
         Assert.Contains("[Bibliothecaire] Recover -> Patrol", s.Log);
         Assert.InRange(Script.Player("Host").voiceChat.overrideMuteTimer, 55f, 60f);
+    }
+
+    [Fact]
+    public void LoudAgainInTheWindowIsChargedAndGagged()
+    {
+        var s = ChargeAndGag();
+        AssertChargedAndGagged(s);
         s.Do(Shout);
         Assert.Equal(2, s.Count("too loud"));                                  // a muted player is not heard
     }
@@ -121,9 +126,6 @@ public class HearingTests
         var s = ChargeAndGag("multiplayer");
         Assert.Contains("[Photon] RPC BiblioStateRPC to Others", s.Log);
         Assert.Contains("[Bibliothecaire] Host too loud (80 dB)", s.Log);
-        Assert.Contains("[Bibliothecaire] Alert -> Charge (Host)", s.Log);
-        Assert.Contains("[UI] Shhh... gagged: muted for 60 s", s.Log);
-        Assert.Contains("[Bibliothecaire] Recover -> Patrol", s.Log);
-        Assert.InRange(Script.Player("Host").voiceChat.overrideMuteTimer, 55f, 60f);
+        AssertChargedAndGagged(s);
     }
 }
