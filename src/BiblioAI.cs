@@ -288,8 +288,8 @@ public class BiblioAI : MonoBehaviour
         else loudTime = Mathf.Max(0f, loudTime - dt * 2f);
 
         // Once 0.2 s of loudness has built up, reports go out at most every 0.6 s while it lasts.
-        // Each report carries the current level rounded to whole dB.
-        if (loudTime >= 0.2f && reportCooldown <= 0)
+        // Each report carries the current level rounded to whole dB; a quiet frame sends none.
+        if (db >= Plugin.CfgThresholdDb.Value && loudTime >= 0.2f && reportCooldown <= 0)
         {
             reportCooldown = 0.6f;
             int level = Mathf.RoundToInt(db);
@@ -856,20 +856,22 @@ public class BiblioAI : MonoBehaviour
         int free = -1;
         for (int i = 0; i < slots; i++) if (!cart[i]) { free = i; break; }
         // When the cart is full, the oldest item (slot 0) is dropped at 0.6 m/s to his left. The
-        // rest shift down so the new item goes last.
+        // rest shift down over the first free slot so the new item goes last.
         if (free < 0)
         {
             DropFromCart(0, Flat(-erb.transform.right) * 0.6f);
-            for (int i = 0; i < slots - 1; i++)
-            {
-                cart[i] = cart[i + 1];
-                cartSize[i] = cartSize[i + 1];
-                cartLift[i] = cartLift[i + 1];
-                cartTall[i] = cartTall[i + 1];
-            }
-            cart[slots - 1] = null;
-            free = slots - 1;
+            free = 0;
         }
+        for (int i = free; i < slots - 1; i++)
+        {
+            cart[i] = cart[i + 1];
+            cartSize[i] = cartSize[i + 1];
+            cartLift[i] = cartLift[i + 1];
+            cartTall[i] = cartTall[i + 1];
+            cartFar[i] = cartFar[i + 1];
+        }
+        cart[slots - 1] = null;
+        free = slots - 1;
         var b = BoundsOf(p);
         float f = Plugin.CfgCartShrink.Value;
         cart[free] = p;
@@ -1117,6 +1119,8 @@ public class BiblioAI : MonoBehaviour
         stateTime = 0;
         // Patrol and Idle drop the sound position so the head stops looking at it.
         if (s is State.Patrol or State.Idle) hasSoundPos = false;
+        // An errand cut short (daze, grab, a voice) forgets its item, so its next fall is heard.
+        if (s is not (State.Tidy or State.PickUp or State.Refuse)) tidyItem = null;
         Vector3 pos = erb ? erb.transform.position : transform.position;
         // only the host logs transitions
         if (Master)

@@ -76,6 +76,10 @@ public class HearingTests
         var late = Script.WithHer("config Hearing WarningWindow 3").Do(Shout).Do("wait 4").Do(Shout);
         Assert.DoesNotContain("Charge", late.Log);
         Assert.Equal(2, late.Count("Patrol -> Warn"));                         // a fresh warning
+
+        var hushed = Script.WithHer().Do("voice 0.25", "wait 1.9", "voice 0", "wait 3");
+        Assert.DoesNotContain("(0 dB)", hushed.Log);                           // fallen silent within the 2 s
+        Assert.DoesNotContain("Charge", hushed.Log);
     }
 
     [Fact]

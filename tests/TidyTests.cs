@@ -42,6 +42,27 @@ public class TidyTests
         Assert.InRange(vase.indestructibleTimer, 0.01f, 2f);
         Assert.Equal(0.8f, Item("cup").transform.localScale.x, 3);
         Assert.Equal(0.8f, Item("bowl").transform.localScale.x, 3);
+
+        s.Do("grab Host cup", "wait 1", "release Host", "wait 1", Near("plate", 2f));   // the load keeps its order
+        for (int i = 0; i < 100 && Item("plate").transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+        s.Do("wait 1", Near("spoon", 2f));
+        for (int i = 0; i < 100 && Item("spoon").transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+        s.Do("wait 0.5");
+        Assert.Equal(1f, Item("bowl").transform.localScale.x, 3);
+        Assert.Equal(0.8f, Item("plate").transform.localScale.x, 3);
+    }
+
+    [Fact]
+    public void AnErrandCutShortLetsItsItemBeHeardAgain()
+    {
+        var s = Script.WithHer().Do("drop vase 3 8", "wait 1");
+        var her = Script.Her.GetComponent<Enemy>().Rigidbody.transform;
+        var front = her.position + her.forward * 2f;
+        s.Do(string.Format(CultureInfo.InvariantCulture, "move Host {0} {1}", front.x, front.z), "hit Host 10", "wait 7");
+        Assert.Contains("[Bibliothecaire] Tidy -> Dazed", s.Log);
+        var noise = Item("vase").GetComponent<PhysGrabObjectImpactDetector>();
+        noise.EnemyInvestigate(10f, noise.transform.position);
+        Assert.Equal(2, s.Count("Noise: going to tidy vase"));
     }
 
     [Fact]
