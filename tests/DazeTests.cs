@@ -7,7 +7,7 @@ namespace Bibliothecaire.Tests;
 public class DazeTests
 {
     // Host steps to where she looks (or behind her), then hits her
-    static Script HitFrom(Script s, float ahead, int damage = 10)
+    internal static Script HitFrom(Script s, float ahead, int damage = 10)
     {
         var her = Script.Her.GetComponent<Enemy>().Rigidbody.transform;
         var p = her.position + her.forward * ahead;

@@ -8,6 +8,12 @@ public class TidyTests
 {
     static PhysGrabObject Item(string name) => System.Array.Find(Object.FindObjectsOfType<PhysGrabObject>(), o => o.name == name);
 
+    // waits until the item is shrunk onto her cart
+    static void UntilOnCart(Script s, string item)
+    {
+        for (int i = 0; i < 100 && Item(item).transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+    }
+
     static string Near(string item, float dx, float dz = 0f)
     {
         var p = Script.Her.transform.position;
@@ -35,7 +41,7 @@ public class TidyTests
     public void AFullCartPutsDownItsOldest()
     {
         var s = Script.WithHer("config Distraction CartCapacity 2").Do("drop vase 3 6", "wait 5", "drop cup 2 7", "wait 5", "drop bowl 1 4");
-        for (int i = 0; i < 100 && Item("bowl").transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+        UntilOnCart(s, "bowl");
         s.Do("wait 0.5");
         var vase = Item("vase");
         Assert.Equal(1f, vase.transform.localScale.x, 3);
@@ -44,9 +50,9 @@ public class TidyTests
         Assert.Equal(0.8f, Item("bowl").transform.localScale.x, 3);
 
         s.Do("grab Host cup", "wait 1", "release Host", "wait 1", Near("plate", 2f));   // the load keeps its order
-        for (int i = 0; i < 100 && Item("plate").transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+        UntilOnCart(s, "plate");
         s.Do("wait 1", Near("spoon", 2f));
-        for (int i = 0; i < 100 && Item("spoon").transform.localScale.x > 0.99f; i++) s.Do("wait 0.1");
+        UntilOnCart(s, "spoon");
         s.Do("wait 0.5");
         Assert.Equal(1f, Item("bowl").transform.localScale.x, 3);
         Assert.Equal(0.8f, Item("plate").transform.localScale.x, 3);
@@ -55,10 +61,7 @@ public class TidyTests
     [Fact]
     public void AnErrandCutShortLetsItsItemBeHeardAgain()
     {
-        var s = Script.WithHer().Do("drop vase 3 8", "wait 1");
-        var her = Script.Her.GetComponent<Enemy>().Rigidbody.transform;
-        var front = her.position + her.forward * 2f;
-        s.Do(string.Format(CultureInfo.InvariantCulture, "move Host {0} {1}", front.x, front.z), "hit Host 10", "wait 7");
+        var s = DazeTests.HitFrom(Script.WithHer().Do("drop vase 3 8", "wait 1"), 2f).Do("wait 7");
         Assert.Contains("[Bibliothecaire] Tidy -> Dazed", s.Log);
         var noise = Item("vase").GetComponent<PhysGrabObjectImpactDetector>();
         noise.EnemyInvestigate(10f, noise.transform.position);
