@@ -724,11 +724,11 @@ public class BiblioAI : MonoBehaviour
     {
         // Counts only while the target is within 3 m flat distance yet cannot be struck. More than
         // 3 s of that in a row returns true once and resets the count.
-        if (Flat(target.transform.position - erb.transform.position).magnitude < 3f &&
+        if (Flat(target.transform.position - erb.transform.position).magnitude < Reach.UnreachableNear &&
             !Reach.CanStrike(StrikeOrigin, target, 2.1f, OnCart))
             unreachT += dt;
         else unreachT = 0;
-        if (unreachT <= 3f) return false;
+        if (unreachT <= Reach.UnreachableTime) return false;
         unreachT = 0;
         return true;
     }
@@ -1276,7 +1276,7 @@ public class BiblioAI : MonoBehaviour
         var torso = J["torso"];
         var up = J["upperarm_" + side];
         Vector3 dl = torso.InverseTransformDirection(targetWorld - up.position);
-        const float l1 = 0.29f, l2 = 0.33f;
+        const float l1 = ModelLayout.ArmUpper, l2 = ModelLayout.ArmLower;
         // Reach is clamped just below the 0.62 m arm length so both arccos inputs stay valid. A
         // target out of reach straightens the arm toward it.
         float dist = Mathf.Clamp(new Vector2(dl.y, dl.z).magnitude, 0.05f, l1 + l2 - 0.001f);
@@ -1442,7 +1442,7 @@ public class BiblioAI : MonoBehaviour
             Apply(j);
 
         // the model sits half a metre below the body, lower still when bending
-        model.localPosition = new Vector3(0f, -0.5f + drop, 0f);
+        model.localPosition = new Vector3(0f, -PrefabBuilder.RigidbodyHeight + drop, 0f);
         J["head"].localPosition = restPos["head"] + Vector3.up * neckExt;
         J["glasses"].localPosition = restPos["glasses"] + (state == State.Dazed ? new Vector3(0.01f, -0.025f, 0.01f) : Vector3.zero);
 

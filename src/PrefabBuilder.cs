@@ -206,7 +206,7 @@ static class PrefabBuilder
 
         var model = new GameObject("BiblioModel").transform;
         model.SetParent(vis, false);
-        model.localPosition = new Vector3(0f, -0.5f, 0f);
+        model.localPosition = new Vector3(0f, -RigidbodyHeight, 0f);
 
         // Hierarchy built from ModelLayout: each part sits at its pivot relative to its parent's.
         // The tape is not a part of the model; only its mesh is kept.
