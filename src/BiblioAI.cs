@@ -764,15 +764,13 @@ public class BiblioAI : MonoBehaviour
         {
             if (Plugin.CfgAngryHitDamage.Value > 0)
                 p.playerHealth.HurtOther(Plugin.CfgAngryHitDamage.Value, p.transform.position + Vector3.up, false, SemiFunc.EnemyGetIndex(enemy));
-            Vector3 dir2 = Flat(d);
-            p.ForceImpulse(dir2.normalized * 4f + Vector3.up * 1.5f);
+            p.ForceImpulse(Flat(d).normalized * 4f + Vector3.up * 1.5f);
             Sounds.Play(Sounds.Swing, erb.transform.position, 0.9f, 1.15f);
             return;
         }
         if (Plugin.CfgGagDamage.Value > 0)
             p.playerHealth.HurtOther(Plugin.CfgGagDamage.Value, p.transform.position + Vector3.up, false, SemiFunc.EnemyGetIndex(enemy));
-        Vector3 dir = Flat(d);
-        p.ForceImpulse(dir.normalized * 4f + Vector3.up * 2f);
+        p.ForceImpulse(Flat(d).normalized * 4f + Vector3.up * 2f);
         if (MP)
         {
             photonView.RPC(nameof(BiblioGagRPC), RpcTarget.All, p.photonView.ViewID, Plugin.CfgMuteDuration.Value);
@@ -1107,7 +1105,7 @@ public class BiblioAI : MonoBehaviour
         }
         soundPos = sound;
         hasSoundPos = hasSound;
-        if ((int)s != (int)state || (State)s == State.Warn) ApplyState((State)s); // a renewed warning restarts it
+        if (s != (int)state || (State)s == State.Warn) ApplyState((State)s); // a renewed warning restarts it
     }
 
     void ApplyState(State s)

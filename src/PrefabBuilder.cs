@@ -113,8 +113,7 @@ static class PrefabBuilder
                     new Color(0.55f, 0.57f, 0.6f), new Color(0.25f, 0.26f, 0.29f));
             }
 
-        var part = BuildModel(vis);
-        health.meshParent = part;
+        health.meshParent = BuildModel(vis);
         if (vision)
         {
             // This is in Visuals space. The model root sits 0.5 lower, so this is 1.62 in model
