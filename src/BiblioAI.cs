@@ -833,7 +833,7 @@ public class BiblioAI : MonoBehaviour
         // An item already being tidied or already on the cart starts no new errand.
         if (p == tidyItem || System.Array.IndexOf(cart, p) >= 0) return;
         if (state is State.Spawn or State.Gag or State.Recover or State.Dazed or State.PickUp or State.Tidy or State.Refuse) return;
-        if (refused.TryGetValue(p, out float t) && Time.time < t) return;
+        if (refused.TryGetValue(p, out float until) && Time.time < until) return;
         float d = Vector3.Distance(p.midPoint, erb.transform.position);
         // while charging, a fallen object distracts him within its own range
         float range = state == State.Charge ? Plugin.CfgChargeDistractRange.Value : Plugin.CfgDistractRange.Value;
@@ -850,9 +850,9 @@ public class BiblioAI : MonoBehaviour
     {
         if (!p || p.playerGrabbing.Count > 0) return;
         // The configured slot count is clamped to 1..MaxCart.
-        int slots = Mathf.Clamp(Plugin.CfgCartSlots.Value, 1, MaxCart);
+        int capacity = Mathf.Clamp(Plugin.CfgCartSlots.Value, 1, MaxCart);
         int free = -1;
-        for (int i = 0; i < slots; i++) if (!cart[i]) { free = i; break; }
+        for (int i = 0; i < capacity; i++) if (!cart[i]) { free = i; break; }
         // When the cart is full, the oldest item (slot 0) is dropped at 0.6 m/s to his left. The
         // rest shift down over the first free slot so the new item goes last.
         if (free < 0)
@@ -860,7 +860,7 @@ public class BiblioAI : MonoBehaviour
             DropFromCart(0, Flat(-erb.transform.right) * 0.6f);
             free = 0;
         }
-        for (int i = free; i < slots - 1; i++)
+        for (int i = free; i < capacity - 1; i++)
         {
             cart[i] = cart[i + 1];
             cartSize[i] = cartSize[i + 1];
@@ -868,8 +868,8 @@ public class BiblioAI : MonoBehaviour
             cartTall[i] = cartTall[i + 1];
             cartFar[i] = cartFar[i + 1];
         }
-        cart[slots - 1] = null;
-        free = slots - 1;
+        cart[capacity - 1] = null;
+        free = capacity - 1;
         var b = BoundsOf(p);
         float f = Plugin.CfgCartShrink.Value;
         cart[free] = p;
