@@ -191,9 +191,9 @@ static class PrefabBuilder
                 Sounds.Death = bang.soundDeathSFX;
             }
 
-            var duck = AnimOf<EnemyBowtieAnim>("Enemies/Enemy - Bowtie");
-            if (duck)
-                Sounds.DeathSpark = duck.despawnSparkSound;
+            var bowtie = AnimOf<EnemyBowtieAnim>("Enemies/Enemy - Bowtie");
+            if (bowtie)
+                Sounds.DeathSpark = bowtie.despawnSparkSound;
         }
         catch (Exception e) { Plugin.Log.LogWarning("Could not prepare sounds: " + e.Message); }
     }
