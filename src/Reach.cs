@@ -82,11 +82,11 @@ static class Reach
         int n;
         {
             // Back faces count as hits for this query only.
-            var savedQhbf = Physics.queriesHitBackfaces;
+            var savedHitBackfaces = Physics.queriesHitBackfaces;
             Physics.queriesHitBackfaces = true;
             try
             { n = Physics.RaycastNonAlloc(a, d / len, hits, len, Mask, QueryTriggerInteraction.Ignore); }
-            finally { Physics.queriesHitBackfaces = savedQhbf; }
+            finally { Physics.queriesHitBackfaces = savedHitBackfaces; }
         }
         for (int i = 0; i < n; i++)
         {
