@@ -1355,8 +1355,7 @@ public class BiblioAI : MonoBehaviour
         {
             Vector3 dl2 = visuals.InverseTransformDirection(lookAt - J["head"].position);
             lookYaw = Mathf.Clamp(Mathf.Atan2(dl2.x, dl2.z) * Mathf.Rad2Deg, -60f, 60f);
-            Vector2 fl = new Vector2(dl2.x, dl2.z);
-            lookPitchV = Mathf.Clamp(-Mathf.Atan2(dl2.y, fl.magnitude) * Mathf.Rad2Deg, -30f, 35f);
+            lookPitchV = Mathf.Clamp(-Mathf.Atan2(dl2.y, new Vector2(dl2.x, dl2.z).magnitude) * Mathf.Rad2Deg, -30f, 35f);
             // trumpets point where the head looks
             trumpV = Mathf.Clamp(lookYaw * 0.6f, -40f, 40f);
         }
